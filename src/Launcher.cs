@@ -257,7 +257,8 @@ namespace ReFragmentedLauncher {
 		}
 		private static void LoadNotes(RichTextBox notes, string text = null) {
 			notes.Clear();
-			using (var bold = new Font(notes.Font, FontStyle.Bold)) {
+			// Not disposed: the RichTextBox keeps this Font and measures its text with it later.
+			{ var bold = new Font(notes.Font, FontStyle.Bold);
 				// Carriage returns are removed so CRLF and LF text split into the same lines.
 				foreach (string line in (text ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "patch.txt"))).Replace("\r", "").Split('\n')) {
 					// "# " and "## " lines become bold with their leading # and spaces trimmed; "-
