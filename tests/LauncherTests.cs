@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Diagnostics;
 using System.Windows.Forms;
 using Xunit;
 
@@ -66,16 +66,24 @@ namespace ReFragmentedLauncher.Tests {
             Assert.Equal("https://ptr.localhost/", Updates.Json.Deserialize<LauncherConfig>(File.ReadAllText(LauncherConfig.FilePath)).ptr_url);
         }
 
-        static void RouteTool(string json, string blob) {
+        /// <summary>
+        /// Runs the route tool (Bootstrap.Main built alone); a failed run gives its error output.
+        /// </summary>
+        static string RouteTool(string json, string blob) {
             File.WriteAllText(blob + ".json", json);
-            try { typeof(Bootstrap).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { blob + ".json", blob } }); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
+            var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PtrRoute.exe"), "\"" + blob + ".json\" \"" + blob + "\"")
+                { UseShellExecute = false, RedirectStandardError = true };
+            using (var tool = Process.Start(info)) {
+                string error = tool.StandardError.ReadToEnd();
+                tool.WaitForExit();
+                return tool.ExitCode == 0 ? "" : error + "exit " + tool.ExitCode;
+            }
         }
 
         [Fact]
         public void RouteToolWritesABlobThatDecodesAndRefusesBadRoutes() {
             string folder = Scratch.Folder(), hash = new string('a', 63) + "0";
-            RouteTool("{\"ptr_url\": \"https://ptr.localhost:8443/\", \"ptr_certificate_sha256\": \"" + hash + "\"}", Path.Combine(folder, "good.bin"));
+            Assert.Equal("", RouteTool("{\"ptr_url\": \"https://ptr.localhost:8443/\", \"ptr_certificate_sha256\": \"" + hash + "\"}", Path.Combine(folder, "good.bin")));
             var route = Bootstrap.Decode(File.ReadAllBytes(Path.Combine(folder, "good.bin")));
             Assert.Equal("https://ptr.localhost:8443/", route.ptr_url);
             Assert.Equal(hash, route.ptr_certificate_sha256);
@@ -85,8 +93,7 @@ namespace ReFragmentedLauncher.Tests {
                 new[] { "https://ptr.localhost:8443/", hash.ToUpperInvariant() } };
             for (int i = 0; i < refused.Length; i++) {
                 string blob = Path.Combine(folder, i + ".bin");
-                var error = Assert.Throws<IOException>(() => RouteTool("{\"ptr_url\": \"" + refused[i][0] + "\", \"ptr_certificate_sha256\": \"" + refused[i][1] + "\"}", blob));
-                Assert.Equal("Invalid PTR service configuration.", error.Message);
+                Assert.Contains("Invalid PTR service configuration.", RouteTool("{\"ptr_url\": \"" + refused[i][0] + "\", \"ptr_certificate_sha256\": \"" + refused[i][1] + "\"}", blob));
                 Assert.False(File.Exists(blob));
             }
         }
