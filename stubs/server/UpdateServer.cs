@@ -134,7 +134,7 @@ namespace ReFragmentedLauncher.Stubs {
                     stream.Write(response, 0, response.Length);
                     stream.Write(answer, 0, answer.Length);
                     stream.Flush();
-                } catch (IOException) { } catch (AuthenticationException) { }
+                } catch (Exception) { } // A broken request or connection only closes that connection.
             }
         }
 
