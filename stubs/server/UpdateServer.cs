@@ -90,8 +90,8 @@ namespace ReFragmentedLauncher.Stubs {
                 var change = new Dictionary<string, object> { { "path", path }, { "before", old }, { "after", now }, { "delta", "" }, { "size", 0L }, { "delta_size", 0L } };
                 if (now != "") {
                     byte[] delta = File.ReadAllBytes(Path.Combine(folder, path));
-                    deltas[Sha256(delta)] = delta;
                     change["delta"] = Sha256(delta); change["size"] = files[path]["size"]; change["delta_size"] = (long)delta.Length;
+                    deltas[(string)change["delta"]] = delta;
                 }
                 changes.Add(change);
             }
@@ -129,7 +129,6 @@ namespace ReFragmentedLauncher.Stubs {
                     int status = 200;
                     byte[] answer = Answer(request[0], request[1].TrimStart('/'), authorization, Encoding.UTF8.GetString(body), ref status);
                     var response = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + (status == 200 ? "OK" : status == 401 ? "Unauthorized" : "Not Found") +
-                        "\r\nContent-Type: " + (answer.Length > 0 && answer[0] == '{' ? "application/json" : "application/octet-stream") +
                         "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
                     stream.Write(response, 0, response.Length);
                     stream.Write(answer, 0, answer.Length);
