@@ -618,16 +618,18 @@ namespace ReFragmentedLauncher
                     combo.Items.Add(new Choice { Label = (string)choice["label"],
                         Patch = SettingsStore.Object(choice["patch"]) });
                 }
+                Choice custom = null;
                 refresh.Add(delegate
                 {
                     // The first preset whose patch matches the current values is selected. When
-                    // none matches, a "Custom" entry holding the current values is added so the
-                    // combo still shows a selection.
+                    // none matches, the one "Custom" entry, added the first time, takes the current
+                    // values so the combo still shows a selection.
                     var match = combo.Items.Cast<Choice>().FirstOrDefault(c => SettingsStore.Matches(values, c.Patch));
                     if (match == null)
                     {
-                        match = new Choice { Label = "Custom", Patch = SettingsStore.Current(values, shape) };
-                        combo.Items.Add(match);
+                        if (custom == null) combo.Items.Add(custom = new Choice { Label = "Custom" });
+                        custom.Patch = SettingsStore.Current(values, shape);
+                        match = custom;
                     }
                     combo.SelectedItem = match;
                 });
