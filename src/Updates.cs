@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Xml;
@@ -74,8 +72,7 @@ namespace ReFragmentedLauncher {
         /// layout Legal.txt and the licenses live under the package root.
         /// </summary>
         internal static string InstalledPath(string client, string relative) {
-            string packageRoot = PackageRoot(client), path;
-            path = SafePath(Root(client), relative);
+            string packageRoot = PackageRoot(client), path = SafePath(Root(client), relative);
             if (relative == ".hack Re-fragment.exe") path = Path.GetFullPath(client);
             else if (Packaged(client) && relative == "Legal.txt") path = Path.Combine(packageRoot, relative);
             else if (Packaged(client) && relative.StartsWith("Licenses/")) path = Path.Combine(packageRoot, "Licenses", "Fonts", Path.GetFileName(relative));
@@ -260,9 +257,9 @@ namespace ReFragmentedLauncher {
                 if (File.Exists(backup)) { if (!File.Exists(target) || Hash(backup) != Hash(target)) Copy(backup, target); }
                 else if (File.Exists(target)) File.Delete(target);
             }
-            string connection = ConnectionPath(client), status = StatePath(client); CheckLinks(PackageRoot(client), connection); CheckLinks(root, status);
-            if (state.connection) Copy(Path.Combine(old, "connection.xml"), connection); else if (File.Exists(connection)) File.Delete(connection);
-            if (state.state) Copy(Path.Combine(old, "state.json"), status); else if (File.Exists(status)) File.Delete(status);
+            string connectionPath = ConnectionPath(client), statePath = StatePath(client); CheckLinks(PackageRoot(client), connectionPath); CheckLinks(root, statePath);
+            if (state.connection) Copy(Path.Combine(old, "connection.xml"), connectionPath); else if (File.Exists(connectionPath)) File.Delete(connectionPath);
+            if (state.state) Copy(Path.Combine(old, "state.json"), statePath); else if (File.Exists(statePath)) File.Delete(statePath);
             File.Delete(journal);
         }
         static void Download(LauncherConfig config, string token, PatchChange change, string output, Action<int, string> progress, string label) {
@@ -323,11 +320,11 @@ namespace ReFragmentedLauncher {
                 // Searching newest first means that when files match several releases, the latest
                 // is taken as installed.
                 int installed = -1; for (int i = feed.releases.Length - 1; i >= 0; i--) if (InstalledMatches(config.ptr_client, feed.releases[i].files)) { installed = i; break; }
-                var releases = feed.releases; string root0 = config.ptr_client; bool firstLaunchCandidate = installed < 0 && !File.Exists(client) && !File.Exists(StatePath(client));
+                var releases = feed.releases; string seedClient = config.ptr_client; bool firstLaunchCandidate = installed < 0 && !File.Exists(client) && !File.Exists(StatePath(client));
                 // First PTR install can be seeded from the Public client, but only when its hash
                 // equals the recorded Public hash and its files exactly match the bootstrap set.
                 if (firstLaunchCandidate && feed.bootstrap != null && !String.IsNullOrEmpty(config.public_client) && HashText(config.public_sha256) && File.Exists(config.public_client) && Hash(config.public_client) == config.public_sha256 && InstalledMatches(config.public_client, feed.bootstrap.files)) {
-                    root0 = config.public_client;
+                    seedClient = config.public_client;
                     int used = Array.FindIndex(feed.releases, r => r.version == feed.bootstrap.target.version);
                     // Example: bootstrap target at index 2 of 6 releases gives Public seed,
                     // target, then releases 3 to 5, with the seed as the installed base. Validate
@@ -341,7 +338,7 @@ namespace ReFragmentedLauncher {
                 // In the packaged layout both channels share everything but the executable. If the
                 // other channel's client exists, each shared file's presence and hash must already
                 // equal the latest release.
-                string first = Packaged(client) ? Path.Combine(root, config.publicUpdate ? "Re-Fragment PTR.exe" : "Re-Fragment.exe") : null; if (first != null && File.Exists(first)) foreach (string name in Allowed.Where(n => n != ".hack Re-fragment.exe")) { string path = InstalledPath(client, name); PatchFile expected = feed.releases.Last().files.FirstOrDefault(f => f.path == name); if ((expected == null) != !File.Exists(path) || expected != null && Hash(path) != expected.sha256) throw new IOException("Shared files require a coordinated client update."); }
+                string otherClient = Packaged(client) ? Path.Combine(root, config.publicUpdate ? "Re-Fragment PTR.exe" : "Re-Fragment.exe") : null; if (otherClient != null && File.Exists(otherClient)) foreach (string name in Allowed.Where(n => n != ".hack Re-fragment.exe")) { string path = InstalledPath(client, name); PatchFile expected = feed.releases.Last().files.FirstOrDefault(f => f.path == name); if ((expected == null) != !File.Exists(path) || expected != null && Hash(path) != expected.sha256) throw new IOException("Shared files require a coordinated client update."); }
                 // Wiping the work folder is only reached after Recover has cleared any journal, so
                 // no rollback data is lost.
                 string work = WorkPath(client), newRoot = Path.Combine(work, "new"), oldRoot = Path.Combine(work, "old"); CheckLinks(root, work); if (Directory.Exists(work)) Directory.Delete(work, true); Directory.CreateDirectory(newRoot); Directory.CreateDirectory(oldRoot);
@@ -351,7 +348,7 @@ namespace ReFragmentedLauncher {
                 try {
                     // Base files are staged from the seed client, and the current targets are
                     // backed up to old with their real size and hash as the rollback set.
-                    foreach (var file in installedRelease.files) { Copy(InstalledPath(root0, file.path), SafePath(newRoot, file.path)); string target = InstalledPath(client, file.path); if (File.Exists(target)) { Copy(target, SafePath(oldRoot, file.path)); before.Add(new PatchFile { path = file.path, size = new FileInfo(target).Length, sha256 = Hash(target) }); } }
+                    foreach (var file in installedRelease.files) { Copy(InstalledPath(seedClient, file.path), SafePath(newRoot, file.path)); string target = InstalledPath(client, file.path); if (File.Exists(target)) { Copy(target, SafePath(oldRoot, file.path)); before.Add(new PatchFile { path = file.path, size = new FileInfo(target).Length, sha256 = Hash(target) }); } }
                     for (int releaseIndex = installed + 1; releaseIndex < releases.Length; releaseIndex++) {
                         var release = releases[releaseIndex]; string label = releases[releaseIndex - 1].version + " → " + release.version;
                         foreach (var change in release.changes) {
@@ -374,7 +371,7 @@ namespace ReFragmentedLauncher {
                     }
                     // The source files are re-verified right before the swap, so changes made
                     // during downloads are caught instead of being replaced.
-                    var latest = feed.releases.Last(); if (!InstalledMatches(root0, installedRelease.files)) throw new IOException("Installed files changed during update.");
+                    var latest = feed.releases.Last(); if (!InstalledMatches(seedClient, installedRelease.files)) throw new IOException("Installed files changed during update.");
                     if (SettingsStore.Running()) throw new IOException("Close the game before updating.");
                     string connectionPath = ConnectionPath(client), statePath = StatePath(client); CheckLinks(PackageRoot(client), connectionPath); CheckLinks(root, statePath);
                     bool hadConnection = File.Exists(connectionPath), hadState = File.Exists(statePath);
@@ -382,8 +379,8 @@ namespace ReFragmentedLauncher {
                     // The connection XML is built before the journal, so a malformed file aborts
                     // before anything is installed. A PTR update strips its ptr element; the PTR
                     // endpoint is kept only in the receipt.
-                    string endpoint = ConnectionText(connectionPath, false, publicEndpoint: config.publicUpdate ? feed.endpoint : feed.public_endpoint);
-                    if (!config.publicUpdate) { var document = new XmlDocument { XmlResolver = null }; document.LoadXml(endpoint); var ptr = document.DocumentElement["ptr"]; if (ptr != null) document.DocumentElement.RemoveChild(ptr); endpoint = document.OuterXml; }
+                    string connectionText = ConnectionText(connectionPath, false, publicEndpoint: config.publicUpdate ? feed.endpoint : feed.public_endpoint);
+                    if (!config.publicUpdate) { var document = new XmlDocument { XmlResolver = null }; document.LoadXml(connectionText); var ptr = document.DocumentElement["ptr"]; if (ptr != null) document.DocumentElement.RemoveChild(ptr); connectionText = document.OuterXml; }
                     // The journal is written before the first installed file changes; from here on
                     // any failure is undone by Recover, and its presence blocks Installed and
                     // PreparePlay.
@@ -392,7 +389,7 @@ namespace ReFragmentedLauncher {
                     // Old-only files are deleted only for a normal update; a seeded base came from
                     // the Public install and is not removed.
                     if (!firstLaunchCandidate) foreach (var file in installedRelease.files.Where(f => !latest.files.Any(n => n.path == f.path))) File.Delete(InstalledPath(config.ptr_client, file.path));
-                    Atomic(connectionPath, endpoint);
+                    Atomic(connectionPath, connectionText);
                     Atomic(statePath, Json.Serialize(new InstallState { version = latest.version, connection = config.publicUpdate ? null : Convert.ToBase64String(Bootstrap.EncodeText(feed.endpoint)), channel = config.publicUpdate ? "public" : "ptr", sha256 = latest.files.Single(f => f.path == ".hack Re-fragment.exe").sha256, endpoint = config.publicUpdate ? feed.endpoint : null }));
                     // Deleting the journal is the commit point; after it the finally block removes
                     // the whole work folder.
