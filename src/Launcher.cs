@@ -123,24 +123,23 @@ namespace ReFragmentedLauncher {
 							progress.Value = value.Item1;
 							status.Text = value.Item2;
 						});
-						var patch = await Task.Run(delegate {
+						var feed = await Task.Run(delegate {
 							return Updates.Update(config.PublicUpdates(), null, null, delegate(int percent, string label) {
 								((IProgress<Tuple<int, string>>)report).Report(Tuple.Create(percent, label));
 							});
 						});
-						var files = patch;
 						// The hash of the newly installed client is recorded so the approval check
 						// before a public launch accepts it.
 						config.public_sha256 = Updates.Hash(config.public_client);
 						// The version comes from the last release entry; an empty list throws here
 						// and the error ends up in the status text.
-						config.public_version = files.releases[files.releases.Length - 1].version;
-						config.public_endpoint = files.endpoint;
+						config.public_version = feed.releases[feed.releases.Length - 1].version;
+						config.public_endpoint = feed.endpoint;
 						// After an update, public settings use the shared store instead of the
 						// per-endpoint one.
 						config.public_split_settings = true;
 						config.Save();
-						play.Text = "Play"; status.Text = "Ready to play"; LoadNotes(notes, files.notes);
+						play.Text = "Play"; status.Text = "Ready to play"; LoadNotes(notes, feed.notes);
 					} catch (Exception e) { status.Text = UpdateError(e); }
 					finally { SetBusy(false); }
 					return;
@@ -181,12 +180,12 @@ namespace ReFragmentedLauncher {
 					progress.Value = value.Item1;
 					status.Text = value.Item2;
 				});
-				var files = await Task.Run(delegate { return Updates.Update(config, ptrUsername, ptrPassword, delegate(int percent, string label) {
+				var feed = await Task.Run(delegate { return Updates.Update(config, ptrUsername, ptrPassword, delegate(int percent, string label) {
 					((IProgress<Tuple<int, string>>)report).Report(Tuple.Create(percent, label));
 				}); });
 				// The password is dropped after a successful update while the username stays;
 				// notes are kept for when PTR is selected again.
-				ptrPassword = ""; play.Text = "Play"; status.Text = "Ready to play"; ptrNotes = files.notes; LoadNotes(notes, ptrNotes);
+				ptrPassword = ""; play.Text = "Play"; status.Text = "Ready to play"; ptrNotes = feed.notes; LoadNotes(notes, ptrNotes);
 			} catch (Exception e) { status.Text = UpdateError(e); }
 			finally { SetBusy(false); }
 		}
@@ -207,7 +206,7 @@ namespace ReFragmentedLauncher {
 				}
 				// PTR and updated public installs read the shared settings; other public installs
 				// read settings for their endpoint.
-				using (var settings = new SettingsDialog(ptr || config.public_split_settings ? SettingsStore.Read() : SettingsStore.ReadPublic(config.public_endpoint), config)) settings.ShowDialog(this);
+				using (var dialog = new SettingsDialog(ptr || config.public_split_settings ? SettingsStore.Read() : SettingsStore.ReadPublic(config.public_endpoint), config)) dialog.ShowDialog(this);
 			} catch (Exception error) { MessageBox.Show(this, error.Message, "Settings", MessageBoxButtons.OK, MessageBoxIcon.Error); }
 		}
 		private void SelectServer() {
@@ -258,19 +257,18 @@ namespace ReFragmentedLauncher {
 		private static void LoadNotes(RichTextBox notes, string text = null) {
 			notes.Clear();
 			// Not disposed: the RichTextBox keeps this Font and measures its text with it later.
-			{ var bold = new Font(notes.Font, FontStyle.Bold);
-				// Carriage returns are removed so CRLF and LF text split into the same lines.
-				foreach (string line in (text ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "patch.txt"))).Replace("\r", "").Split('\n')) {
-					// "# " and "## " lines become bold with their leading # and spaces trimmed; "-
-					// " and "* " lines become bullets without the marker, e.g. "## Fixes" shows as
-					// a bold "Fixes".
-					bool notice = line.StartsWith("# ") || line.StartsWith("## ");
-					bool listed = line.StartsWith("- ") || line.StartsWith("* ");
-					// Selection formatting set before AppendText applies to the appended text.
-					notes.SelectionFont = notice ? bold : notes.Font;
-					notes.SelectionIndent = 10; notes.SelectionRightIndent = 10; notes.SelectionBullet = listed;
-					notes.AppendText((notice ? line.TrimStart(new[] { '#', ' ' }) : listed ? line.Substring(2) : line) + Environment.NewLine);
-				}
+			var bold = new Font(notes.Font, FontStyle.Bold);
+			// Carriage returns are removed so CRLF and LF text split into the same lines.
+			foreach (string line in (text ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "patch.txt"))).Replace("\r", "").Split('\n')) {
+				// "# " and "## " lines become bold with their leading # and spaces trimmed; "-
+				// " and "* " lines become bullets without the marker, e.g. "## Fixes" shows as
+				// a bold "Fixes".
+				bool notice = line.StartsWith("# ") || line.StartsWith("## ");
+				bool listed = line.StartsWith("- ") || line.StartsWith("* ");
+				// Selection formatting set before AppendText applies to the appended text.
+				notes.SelectionFont = notice ? bold : notes.Font;
+				notes.SelectionIndent = 10; notes.SelectionRightIndent = 10; notes.SelectionBullet = listed;
+				notes.AppendText((notice ? line.TrimStart(new[] { '#', ' ' }) : listed ? line.Substring(2) : line) + Environment.NewLine);
 			}
 			// Puts the caret at the start so the notes show from the top.
 			notes.Select(0, 0);
