@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -181,7 +179,7 @@ namespace ReFragmentedLauncher
             // The keys are copied first because values[key] is reassigned inside the loop.
             foreach (string key in new List<string>(values.Keys))
             {
-                XmlElement element = (XmlElement)parent[key];
+                XmlElement element = parent[key];
                 if (element == null) continue;
                 Dictionary<string, object> child = values[key] as Dictionary<string, object>;
                 if (child != null) { ReadValues(element, child, nullable); continue; }
@@ -270,7 +268,7 @@ namespace ReFragmentedLauncher
                 // call would only prove that one is a subset of the other.
                 if (child != null && old is Dictionary<string, object> && Matches(child, Object(old)) &&
                     Matches(Object(old), child)) continue;
-                XmlElement element = (XmlElement)parent[pair.Key];
+                XmlElement element = parent[pair.Key];
                 if (pair.Value == null)
                 {
                     if (element != null) parent.RemoveChild(element);
