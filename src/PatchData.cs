@@ -1,8 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace ReFragmentedLauncher
 {
     internal sealed class PatchFeed
